@@ -407,7 +407,7 @@ namespace CameraTools
       string suggested = cameras.Count == 1
         ? MakeFileName(cameras[0].Manufacturer + " " + cameras[0].Name) + ".xml"
         : "Cameras.xml";
-      var dialog = new SaveFileDialog { Title = mStr_export, FileName = suggested };
+      var dialog = new Eto.Forms.SaveFileDialog { Title = mStr_export, FileName = suggested };
       dialog.Filters.Add(new FileFilter(mStr_libraryFilter, ".xml"));
       if (dialog.ShowDialog(this) != DialogResult.Ok || string.IsNullOrEmpty(dialog.FileName))
         return false;

@@ -69,7 +69,7 @@ namespace CameraTools
       if (frame.Width <= 0 || frame.Height <= 0)
         return;
       // Returns early when there is nothing to draw, which skips the colour and weight lookups.
-      if (!reticle.GetCenterMark() && reticle.GetThirds() == ThirdsMarkers.None)
+      if (!reticle.GetCenterMark() && reticle.GetThirds() == ThirdsMarkers.Off)
         return;
 
       var color = reticle.GetReticleSystemColor();

@@ -15,6 +15,8 @@ namespace CameraTools
     
     public enum ViewportTextKind
     {
+        // A piece read without a Kind; Normalize drops it.
+        None,
         /// <summary>
         /// Selects which value a viewport text overlay shows.
         /// </summary>

@@ -149,7 +149,7 @@ internal static class ViewportTextDrawing
         {
             // Reticle aspect labels are drawn inside each reticle by DrawAspectLabel, not in the
             // corner layout.
-            if (item.Kind == ViewportTextKind.CameraReticleAspect) continue;
+            if (item.Kind == ViewportTextKind.Aspect) continue;
             if (onlyKind != null && item.Kind != onlyKind) continue;
             // Height visibility follows the viewport's own show-height toggle and ignores the
             // item's Show flag.

@@ -515,6 +515,12 @@ namespace CameraTools
             return m_textSettings;
         }
 
+        public void SetTextSettings(ViewportTextSettings settings)
+        {
+            m_textSettings = settings;
+            m_view.Redraw();
+        }
+
         public bool GetShowHeight()
         {
             return mb_showHeight;
