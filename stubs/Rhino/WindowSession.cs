@@ -84,13 +84,13 @@ internal class WindowSession
             case Label label:
                 return label.Text;
             case Button button:
-                return $"button \"{(string.IsNullOrEmpty(button.Text) ? button.ToolTip : button.Text)}\"{(button.Image != null ? " (image)" : "")}";
+                return $"button \"{OneLine(Either(button.Text, button.ToolTip))}\"{(button.Image != null ? " (image)" : "")}";
             case CheckBox check:
-                return $"[{(check.Checked == true ? "x" : " ")}] {check.Text ?? check.ToolTip}";
+                return $"[{(check.Checked == true ? "x" : " ")}] {Either(check.Text, check.ToolTip)}";
             case RadioButton radio:
                 return $"({(radio.Checked ? "o" : " ")}) {radio.Text}";
             case TextBox box:
-                return $"text {box.ToolTip ?? box.PlaceholderText} = \"{box.Text}\"";
+                return $"text {Either(box.ToolTip, box.PlaceholderText)} = \"{box.Text}\"";
             case TextArea area:
                 return $"text area = \"{area.Text}\"";
             case NumericStepper stepper:
@@ -110,6 +110,10 @@ internal class WindowSession
                 return null;
         }
     }
+
+    private static string Either(string text, string otherwise) => string.IsNullOrEmpty(text) ? otherwise : text;
+
+    private static string OneLine(string text) => text?.Replace("\r", "").Replace("\n", " ");
 
     private void Act(string line)
     {
@@ -173,7 +177,7 @@ internal class WindowSession
     {
         switch (control)
         {
-            case TextControl text:
+            case TextControl text when text is TextBox || text is TextArea:
                 text.Text = value;
                 HeadlessPlatform.Raise(text, "OnLostFocus", EventArgs.Empty);
                 break;

@@ -89,8 +89,10 @@ public class HandlerBag : DispatchProxy
             ShowContextMenu((ContextMenu)Widget);
             return null;
         }
-        if (name == "Create" && args.Length == 1 && args[0] is RadioButton controller)
-            m_values["Controller"] = controller;
+        // A handler is made with what it holds: a radio button's controller, a font's family.
+        if (name == "Create")
+            foreach (var (parameter, value) in method.GetParameters().Zip(args))
+                m_values[char.ToUpperInvariant(parameter.Name[0]) + parameter.Name.Substring(1)] = value;
         if (name.StartsWith("get_") && args.Length == 0)
             return Get(name.Substring(4), method.ReturnType);
         if (name.StartsWith("set_") && args.Length == 1)
@@ -98,16 +100,16 @@ public class HandlerBag : DispatchProxy
             Set(name.Substring(4), args[0], method.GetParameters()[0].ParameterType);
             return null;
         }
-        return Default(method.ReturnType, name, false);
+        return Default(method.ReturnType, name, true);
     }
 
     private object Get(string property, Type type)
     {
-        if (m_values.TryGetValue(property, out object value))
-            return value;
         // A grid's selected items are its selected rows of its data.
         if (property == "SelectedItems" && this["DataStore"] is IEnumerable<object> data)
             return ((this["SelectedRows"] as IEnumerable<int>) ?? Array.Empty<int>()).Select(row => data.ElementAtOrDefault(row)).ToList();
+        if (m_values.TryGetValue(property, out object value))
+            return value;
         value = Default(type, property, true);
         if (type.IsInterface)
             m_values[property] = value;
@@ -125,12 +127,14 @@ public class HandlerBag : DispatchProxy
             HeadlessPlatform.Raise(Widget, property == "SelectedRows" ? "OnSelectionChanged" : "On" + property + "Changed", EventArgs.Empty);
     }
 
-    // Controls start enabled and visible; a member that returns an interface returns another
-    // bag, so an empty collection is an empty bag.
+    // Controls start enabled and visible, text starts empty; a member that returns an interface
+    // returns another bag, so an empty collection is an empty bag.
     private static object Default(Type type, string member, bool makeBag)
     {
         if (member == "Enabled" || member == "Visible")
             return true;
+        if (type == typeof(string))
+            return "";
         if (type == typeof(void))
             return null;
         if (type.IsInterface)
