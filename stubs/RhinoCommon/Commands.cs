@@ -56,16 +56,13 @@ namespace Rhino.PlugIns
 {
     public enum PlugInLoadTime
     {
-        Disabled,
         AtStartup,
         WhenNeeded
     }
 
     public enum LoadReturnCode
     {
-        Success,
-        ErrorShowDialog,
-        ErrorNoDialog
+        Success
     }
 
     public abstract class PlugIn
@@ -95,7 +92,6 @@ namespace Rhino.Input
 {
     public enum GetResult
     {
-        NoResult,
         Cancel,
         Nothing,
         Option,

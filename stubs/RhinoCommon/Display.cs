@@ -238,10 +238,10 @@ public struct Color4f
         A = color.A / 255f;
     }
 
-    public float R { get; }
-    public float G { get; }
-    public float B { get; }
-    public float A { get; }
+    private float R { get; }
+    private float G { get; }
+    private float B { get; }
+    private float A { get; }
 
     public Color AsSystemColor() =>
         Color.FromArgb((int)Math.Round(A * 255), (int)Math.Round(R * 255), (int)Math.Round(G * 255), (int)Math.Round(B * 255));

@@ -47,7 +47,7 @@ internal class HeadlessPlatform : Platform
     }
 }
 
-public class HandlerBag : DispatchProxy
+internal class HandlerBag : DispatchProxy
 {
     private readonly Dictionary<string, object> m_values = new Dictionary<string, object>();
 

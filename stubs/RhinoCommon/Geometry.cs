@@ -18,7 +18,6 @@ namespace Rhino
 
     public enum UnitSystem
     {
-        None,
         Millimeters,
         Centimeters,
         Meters,
@@ -68,9 +67,9 @@ namespace Rhino.Geometry
     {
         public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
 
-        public double X { get; set; }
-        public double Y { get; set; }
-        public double Z { get; set; }
+        internal double X { get; set; }
+        internal double Y { get; set; }
+        internal double Z { get; set; }
 
         public static Vector3d ZAxis => new Vector3d(0, 0, 1);
 
@@ -130,8 +129,8 @@ namespace Rhino.Geometry
         }
 
         public Point3d Origin { get; }
-        public Vector3d XAxis { get; }
-        public Vector3d YAxis { get; }
+        internal Vector3d XAxis { get; }
+        internal Vector3d YAxis { get; }
         public Vector3d ZAxis { get; }
 
         public static Plane Unset => new Plane(Point3d.Unset, new Vector3d(1, 0, 0), new Vector3d(0, 1, 0));
@@ -180,8 +179,8 @@ namespace Rhino.Geometry
     {
         public Ray3d(Point3d position, Vector3d direction) { Position = position; Direction = direction; }
 
-        public Point3d Position { get; }
-        public Vector3d Direction { get; }
+        internal Point3d Position { get; }
+        internal Vector3d Direction { get; }
     }
 
     // An affine transformation: a 3x3 matrix and a translation.

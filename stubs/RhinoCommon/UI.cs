@@ -71,14 +71,12 @@ namespace Rhino.UI
 {
     public enum PanelType
     {
-        PerDoc,
-        System
+        PerDoc
     }
 
     public enum ShowPanelReason
     {
-        Show,
-        Hide
+        Show
     }
 
     public interface IPanel
@@ -144,9 +142,7 @@ namespace Rhino.UI
 
     public enum ShowMessageResult
     {
-        None,
-        OK,
-        Cancel
+        OK
     }
 
     // Each dialog asks on the command line: an empty line keeps what is offered, Esc cancels.
