@@ -151,14 +151,18 @@ public class CommandJobTests
     {
         typeof(Camera_Height).GetField("s_level", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
 
-        string output = Session.Run("MeshBox", "-50,-50,0", "50,50,10", "PlaceCamera", "0,-20,40", "0,100,40",
-            "Camera_Height", "Capture", "20",
-            "PlaceCamera", "0,-20,40", "0,100,0", "Camera_Height", "Level", "25");
+        string output = Session.Run("MeshBox", "-50,-50,0", "50,50,10", "PlaceCamera", "0,-20,40", "0,100,0",
+            "Camera_Height", "Capture", "20");
 
         Assert.Contains("Camera height (currently 30.00 mm above the highest object below)", output);
         Assert.Contains("  DrawLine 0,-20,40 0,-20,10 color=255,0,0 thickness=2", output);
         Assert.Contains("Camera height is now 20.00 mm.", output);
         var viewport = Session.ActiveView.ActiveViewport;
+        Assert.Equal(new Point3d(0, -20, 30), viewport.CameraLocation);
+        Assert.Equal(new Point3d(0, 100, -10), viewport.CameraTarget);
+
+        Session.Run("MeshBox", "-50,-50,0", "50,50,10", "PlaceCamera", "0,-20,40", "0,100,0", "Camera_Height", "Level", "25");
+        viewport = Session.ActiveView.ActiveViewport;
         Assert.Equal(new Point3d(0, -20, 35), viewport.CameraLocation);
         Assert.Equal(35, viewport.CameraTarget.Z, 9);
         Assert.Equal(Vector3d.ZAxis, viewport.CameraUp);
@@ -167,9 +171,11 @@ public class CommandJobTests
     [Fact]
     public void Camera_Level_puts_the_target_at_camera_height_and_up_along_the_normal()
     {
-        Session.Run("PlaceCamera", "-80,-100,50", "0,0,0", "Camera_Level");
-
+        var host = Session.Start("PlaceCamera\n-80,-100,50\n0,0,0\nCamera_Level\n");
         var viewport = Session.ActiveView.ActiveViewport;
+        viewport.CameraUp = new Vector3d(0, 1, 1);
+        host.Run();
+
         Assert.Equal(new Point3d(-80, -100, 50), viewport.CameraLocation);
         Assert.Equal(50, viewport.CameraTarget.Z, 9);
         Assert.Equal(Math.Sqrt(80 * 80 + 100 * 100 + 50 * 50), viewport.CameraLocation.DistanceTo(viewport.CameraTarget), 9);
