@@ -193,7 +193,7 @@ public class Host
         }
         catch (Exception e)
         {
-            m_output.WriteLine($"{command.EnglishName} failed: {e}");
+            m_output.WriteLine($"{command.EnglishName} failed: {e.GetBaseException().Message}");
             return false;
         }
         finally

@@ -135,9 +135,9 @@ namespace Rhino.DocObjects.Tables
 {
     public class ViewTable : IEnumerable<RhinoView>
     {
-        internal ViewTable() { }
-
         private readonly List<RhinoView> m_views = new List<RhinoView>();
+
+        internal ViewTable() { }
 
         public RhinoView ActiveView { get; internal set; }
 
@@ -155,9 +155,9 @@ namespace Rhino.DocObjects.Tables
 
     public class ObjectTable
     {
-        internal ObjectTable() { }
-
         private readonly List<RhinoObject> m_objects = new List<RhinoObject>();
+
+        internal ObjectTable() { }
 
         public IEnumerable<RhinoObject> GetObjectList(ObjectEnumeratorSettings settings) =>
             settings.NormalObjects ? m_objects.ToList() : new List<RhinoObject>();
@@ -166,12 +166,10 @@ namespace Rhino.DocObjects.Tables
             m_objects.Aggregate(new BoundingBox(Array.Empty<Point3d>()),
                 (box, obj) => BoundingBox.Union(box, obj.Geometry.GetBoundingBox(Plane.WorldXY)));
 
-        internal RhinoObject Add(GeometryBase geometry)
+        internal void Add(GeometryBase geometry)
         {
-            var obj = new RhinoObject(geometry);
-            m_objects.Add(obj);
+            m_objects.Add(new RhinoObject(geometry));
             RhinoDoc.RaiseAdd();
-            return obj;
         }
     }
 
