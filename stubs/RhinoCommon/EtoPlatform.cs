@@ -118,6 +118,12 @@ internal class HandlerBag : DispatchProxy
 
     private void Set(string property, object value, Type type)
     {
+        // Text put in place of the selection goes in at the caret, which is always at the end.
+        if (property == "SelectedText" && Widget is TextControl text)
+        {
+            text.Text += value;
+            return;
+        }
         object old = m_values.TryGetValue(property, out object stored) ? stored : Default(type, property, false);
         m_values[property] = value;
         // A new data store clears a grid's selection.
