@@ -102,7 +102,7 @@ public class PanelAndDocumentJobTests
         string output = Session.RunProcess("Camera_Tools", "Panel", "2", "4=0", "3",
             "2=1", "7", "y", "10", "2^3",
             "5", "5", "2=Test Cam", "3=30", "4=20", "5",
-            "10", "3", "");
+            "10", "3", "2=" + string.Join(",", Enumerable.Range(0, 16)), "");
 
         Assert.Contains("| Generic | Super 35 (4 perf) | 24.89 | 18.66 | 1.33 : 1", output);
         Assert.Contains(": default | Generic | Super 35 (4 perf)", output);
@@ -114,6 +114,7 @@ public class PanelAndDocumentJobTests
         Assert.Contains("| ARRI | Test Cam | 30.00 | 20.00 | 1.50 : 1", output);
         Assert.Contains("1 camera(s) are not in the built-in camera list", output);
         Assert.Contains("Added back 0 built-in camera(s). Removed 1 camera(s) that weren't built in.", output);
+        Assert.Contains(" 7. button \"Delete\" (disabled)", output);
     }
 
     [Fact]
