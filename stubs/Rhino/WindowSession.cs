@@ -153,9 +153,9 @@ internal class WindowSession
                 break;
             case RadioButton radio:
                 // Radios made with the same controller are one group: one is checked at a time.
-                Control group = (radio.Handler as HandlerBag)?["Controller"] as Control ?? radio;
+                static Control Group(RadioButton r) => (r.Handler as HandlerBag)?["Controller"] as Control ?? r;
                 foreach (RadioButton other in m_controls.OfType<RadioButton>())
-                    if (other != radio && ((other.Handler as HandlerBag)?["Controller"] as Control ?? other) == group)
+                    if (other != radio && Group(other) == Group(radio))
                         other.Checked = false;
                 radio.Checked = true;
                 break;
