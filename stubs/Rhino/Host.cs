@@ -134,6 +134,13 @@ public class Host
             case "open":
                 Open(argument ?? Ask("File to open:"));
                 break;
+            case "import":
+                Open(argument ?? Ask("File to import:"), import: true);
+                break;
+            case "delete":
+                doc.Objects.DeleteAll();
+                doc.Views.Redraw();
+                break;
             case "panel":
                 var (panel, caption) = Panels.OpenFor(doc);
                 if (panel == null)
@@ -251,7 +258,9 @@ public class Host
     private void Capture()
     {
         RhinoView view = RhinoDoc.ActiveDoc.Views.ActiveView;
-        m_output.WriteLine($"{view.ActiveViewport.Name} ({view.Size.Width}x{view.Size.Height}):");
+        RhinoViewport viewport = view.ActiveViewport;
+        m_output.WriteLine($"{viewport.Name} ({view.Size.Width}x{view.Size.Height}) camera {viewport.CameraLocation}"
+            + $" target {viewport.CameraTarget} lens {RhinoMath.Format(viewport.Camera35mmLensLength)}mm:");
         foreach (string call in view.LastFrame)
             m_output.WriteLine("  " + call);
     }

@@ -71,9 +71,10 @@ namespace Rhino.PlugIns
 
         public PersistentSettings Settings { get; } = new PersistentSettings();
 
-        // A folder of the plug-in's own under the user's application data.
+        // A folder of the plug-in's own under the user's application data, which, as in Rhino,
+        // always exists.
         public string SettingsDirectory => Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
             "Rhino", "Plug-ins", GetType().Assembly.GetName().Name, "settings");
 
         protected virtual LoadReturnCode OnLoad(ref string errorMessage) => LoadReturnCode.Success;

@@ -37,8 +37,8 @@ namespace Rhino
         public int ModelDistanceDisplayPrecision => 2;
 
         public static event EventHandler<RhinoObjectEventArgs> AddRhinoObject;
-#pragma warning disable CS0067 // Nothing in the stand-in deletes or replaces objects.
         public static event EventHandler<RhinoObjectEventArgs> DeleteRhinoObject;
+#pragma warning disable CS0067 // Nothing in the stand-in replaces objects.
         public static event EventHandler<RhinoReplaceObjectEventArgs> ReplaceRhinoObject;
 #pragma warning restore CS0067
         public static event EventHandler<DocumentOpenEventArgs> EndOpenDocument;
@@ -69,6 +69,8 @@ namespace Rhino
         internal void RaiseEndOpen(bool merge) => EndOpenDocument?.Invoke(null, new DocumentOpenEventArgs(this, merge));
 
         internal static void RaiseAdd() => AddRhinoObject?.Invoke(null, new RhinoObjectEventArgs());
+
+        internal static void RaiseDelete() => DeleteRhinoObject?.Invoke(null, new RhinoObjectEventArgs());
     }
 
     public class DocumentEventArgs : EventArgs
@@ -170,6 +172,15 @@ namespace Rhino.DocObjects.Tables
         {
             m_objects.Add(new RhinoObject(geometry));
             RhinoDoc.RaiseAdd();
+        }
+
+        internal void DeleteAll()
+        {
+            while (m_objects.Count > 0)
+            {
+                m_objects.RemoveAt(m_objects.Count - 1);
+                RhinoDoc.RaiseDelete();
+            }
         }
     }
 

@@ -124,6 +124,9 @@ internal class HandlerBag : DispatchProxy
             text.Text += value;
             return;
         }
+        // A stepper holds its value within whichever of its limits were set.
+        if (property == "Value" && Widget is NumericStepper)
+            value = Math.Min(Math.Max((double)value, (double)(this["MinValue"] ?? double.MinValue)), (double)(this["MaxValue"] ?? double.MaxValue));
         object old = m_values.TryGetValue(property, out object stored) ? stored : Default(type, property, false);
         m_values[property] = value;
         // A new data store clears a grid's selection.

@@ -101,9 +101,9 @@ public class CommandJobTests
         string output = Session.Run("-Camera_AddReticle", "2.39", "-Camera_SoloReticle", "Aspect2_39", "Capture",
             "-Camera_SoloOff", "Capture", "Camera_SoloReticle", "2", "3", "ViewportSize 1000 500");
 
-        Assert.Contains("Perspective (1600x669):", output);
+        Assert.Contains("Perspective (1600x669) ", output);
         Assert.Contains("Solo is off.", output);
-        Assert.Contains("Perspective (1600x900):", output);
+        Assert.Contains("Perspective (1600x900) ", output);
         Assert.Contains("Soloing the 2.39 : 1 reticle.", output);
         Assert.Contains("Camera Tools: solo is off (the viewport was resized).", output);
         Assert.Null(Session.Watched.GetSoloReticle());

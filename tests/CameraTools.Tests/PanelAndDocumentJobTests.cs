@@ -90,7 +90,7 @@ public class PanelAndDocumentJobTests
         Assert.Contains(frame, line => line.StartsWith("Draw2dLine 785,450 815,450 "));
         Assert.Equal(4, frame.Count(line => line.StartsWith("Draw2dText \"●\"")));
         Assert.Contains(frame, line => line.StartsWith("Draw2dText \"2.00 : 1\""));
-        Assert.Contains("Perspective (1600x800):", output);
+        Assert.Contains("Perspective (1600x800) ", output);
         Assert.Null(Session.Watched.GetSoloReticle());
         Assert.Equal(new System.Drawing.Size(1600, 900), Session.ActiveView.Size);
         Assert.True(Assert.Single(Session.Watched.m_reticleList).GetIsCameraGate());
