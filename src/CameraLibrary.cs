@@ -377,8 +377,9 @@ namespace CameraTools
             }
 
             int restored = Merge(builtIn, out _);
-            // Merge saves only when it added something, so a pure removal has to save here itself.
-            if (removed > 0 && restored == 0)
+            // Merge saves only when it added something, so a removal or a default moved back has
+            // to be saved here itself.
+            if (removeOthers && builtIn.Count > 0 && restored == 0)
                 SortAndSave();
             return restored;
         }
@@ -457,6 +458,10 @@ namespace CameraTools
                 catch (Exception ex) { RhinoApp.WriteLine("Camera Tools: could not read {0} ({1}), using the built-in camera list", user_path, ex.Message); }
             }
 
+            // A hand-edited file can hold gates of zero or less; they are dropped here as Add and
+            // Merge would refuse them.
+            loaded?.RemoveAll(c => c is null || c.GateWidth <= 0.0 || c.GateHeight <= 0.0);
+
             // An unreadable or empty user file falls back to the built-in list. That list is not
             // written back until the next change.
             if (loaded == null || loaded.Count == 0)
@@ -465,9 +470,6 @@ namespace CameraTools
             if (loaded == null || loaded.Count == 0)
                 loaded = new List<Camera> { new Camera { IsDefault = true } };
 
-            // A hand-edited file can hold gates of zero or less; they are dropped here as Add and
-            // Merge would refuse them.
-            loaded.RemoveAll(c => c is null || c.GateWidth <= 0.0 || c.GateHeight <= 0.0);
             loaded.Sort(DefaultOrder);
             s_cameras = loaded;
         }

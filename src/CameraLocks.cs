@@ -40,6 +40,8 @@ namespace CameraTools
                 if (mb_done) return;
                 mb_done = true;
                 s_suspended = Math.Max(0, s_suspended - 1);
+                // An outer suspension still running restores the lock when it ends.
+                if (Suspended) return;
 
                 RhinoView view = m_doc?.Views.ActiveView;
                 if (view is null) return;

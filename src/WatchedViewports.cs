@@ -149,7 +149,7 @@ namespace CameraTools
                 {
                     watchList[i].SetMaskStatus(true);
 
-                    if (originalState) CameraEventHandler.Instance.SetEventWatcher(true);
+                    if (!originalState) CameraEventHandler.Instance.SetEventWatcher(true);
                 }
                 // ***** Disable ***** Disable ***** Disable ***** Disable ***** Disable
                 else
@@ -186,7 +186,7 @@ namespace CameraTools
                     newViewport.SetMaskStatus(false);
 
                     // If desired disabling leaves no masks enabled, turn off the changed camera watcher.
-                    if (!CheckAllWatchStatus()) CameraEventHandler.Instance.SetEventWatcher(false);
+                    if (!CheckAllWatchStatus()) CameraEventHandler.Instance.SetViewModifiedWatcher(false);
                 }
             }
 

@@ -84,6 +84,12 @@ public class LibraryAndTextRuleTests
         Assert.Empty(CameraLibrary.GetNonBuiltInCameras());
         Assert.Equal(builtIn.Count, CameraLibrary.Cameras.Count);
         Assert.Equal("Super 35 (4 perf)", CameraLibrary.DefaultCamera.Name);
+
+        // With nothing to purge, the default moved back onto the built-in one is still saved.
+        CameraLibrary.SetDefault(CameraLibrary.Cameras.First(c => !c.IsDefault));
+        CameraLibrary.RestoreDefaults(true, out purged);
+        Assert.Equal(0, purged);
+        Assert.Equal("Super 35 (4 perf)", CameraLibrary.ReadFile(CameraLibrary.UserLibraryPath).Single(c => c.IsDefault).Name);
     }
 
     [Fact]

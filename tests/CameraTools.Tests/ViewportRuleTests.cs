@@ -32,6 +32,12 @@ public class ViewportRuleTests
         Assert.True(watchList[0].GetMaskStatus());
         Assert.Equal(0, CheckViewport(maskDrawStatus.CheckAndAdd));
         Assert.True(watchList[0].GetMaskStatus());
+        // Enabling a view whose mask is off starts the event watcher again.
+        Assert.Equal(0, CheckViewport(maskDrawStatus.Disable));
+        CameraEventHandler.Instance.SetEventWatcher(false);
+        Assert.Equal(0, CheckViewport(maskDrawStatus.Enable));
+        Assert.True(CameraEventHandler.Instance.mb_HandlerActive);
+        Assert.Equal(0, CheckViewport(maskDrawStatus.Disable));
 
         var second = new RhinoView(doc, "Camera 2", true, new Point3d(0, -50, 10), new Point3d(0, 0, 10), Vector3d.ZAxis);
         doc.Views.Add(second);
@@ -40,6 +46,8 @@ public class ViewportRuleTests
         Assert.Equal(-1, CheckViewport(maskDrawStatus.Disable));
         Assert.Equal(1, CheckViewport(maskDrawStatus.CheckAndAdd));
         Assert.False(watchList[1].GetMaskStatus());
+        // With no mask drawing, the new view leaves the watched views' events followed.
+        Assert.True(CameraEventHandler.Instance.mb_HandlerActive);
         Assert.Equal(1, CheckViewport(maskDrawStatus.Enable));
         Assert.True(watchList[1].GetMaskStatus());
 
@@ -153,6 +161,16 @@ public class ViewportRuleTests
         viewport.SetCameraLocations(new Point3d(-79, -100, 50), new Point3d(-80, -100, 50));
         Assert.True(watched.EnforceLocks());
         Assert.Equal(5, viewport.CameraLocation.DistanceTo(viewport.CameraTarget), 9);
+
+        // Nested suspensions: the locks come back once, when the outer one ends.
+        using (CameraLocks.Suspend(RhinoDoc.ActiveDoc))
+        {
+            IDisposable inner = CameraLocks.Suspend(RhinoDoc.ActiveDoc);
+            viewport.SetCameraLocations(new Point3d(0, 0, 0), new Point3d(-80, -100, 50));
+            inner.Dispose();
+            Assert.Equal(new Point3d(0, 0, 0), viewport.CameraTarget);
+        }
+        Assert.Equal(50, viewport.CameraTarget.Z, 9);
     }
 
     [Fact]
