@@ -27,12 +27,12 @@ public class Camera_Anamorphic : CameraToolsCommand
   /// </summary>
   protected override Result RunCommand(RhinoDoc doc, RunMode mode)
   {
-    var name = GetWatched(doc);
-    if (name == null)
+    var watched = GetWatched(doc);
+    if (watched == null)
       return Result.Failure;
 
-    bool anamorphic = name.GetIsAnamorphic();
-    double squeeze = name.GetAnamorphicSqueeze();
+    bool anamorphic = watched.GetIsAnamorphic();
+    double squeeze = watched.GetAnamorphicSqueeze();
 
     // A checkbox in the command line decides anamorphic versus spherical;
     // entering a number turns anamorphic on at that squeeze.
@@ -85,14 +85,14 @@ public class Camera_Anamorphic : CameraToolsCommand
 
     // squeeze still holds the stored value unless a number was typed, so the tolerance skips
     // needless writes.
-    if (Math.Abs(squeeze - name.GetAnamorphicSqueeze()) > 0.000001)
-      name.SetAnamorphicSqueeze(squeeze);
-    if (anamorphicToggle.CurrentValue != name.GetIsAnamorphic())
-      name.SetAnamorphic(anamorphicToggle.CurrentValue);
+    if (Math.Abs(squeeze - watched.GetAnamorphicSqueeze()) > 0.000001)
+      watched.SetAnamorphicSqueeze(squeeze);
+    if (anamorphicToggle.CurrentValue != watched.GetIsAnamorphic())
+      watched.SetAnamorphic(anamorphicToggle.CurrentValue);
 
-    RhinoApp.WriteLine(name.GetIsAnamorphic()
+    RhinoApp.WriteLine(watched.GetIsAnamorphic()
       ? string.Format("Anamorphic is on, {0:0.0#}x squeeze.",
-          name.GetAnamorphicSqueeze())
+          watched.GetAnamorphicSqueeze())
       : "Anamorphic is off (spherical).");
 
     RefreshPanel(doc);

@@ -18,13 +18,13 @@ public class Camera_CommonHeadroom : CameraToolsCommand
 
   protected override Result RunCommand(RhinoDoc doc, RunMode mode)
   {
-    var name = GetWatched(doc);
-    if (name == null)
+    var watched = GetWatched(doc);
+    if (watched == null)
       return Result.Failure;
 
     // Returns the new state, which is reported below.
-    bool mode1 = name.ToggleCommonHeadroom();
-    RhinoApp.WriteLine("Common headroom is {0}.", mode1 ? "on" : "off");
+    bool on = watched.ToggleCommonHeadroom();
+    RhinoApp.WriteLine("Common headroom is {0}.", on ? "on" : "off");
 
     RefreshPanel(doc);
 

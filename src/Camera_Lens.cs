@@ -20,14 +20,14 @@ public class Camera_Lens : CameraToolsCommand
 
   protected override Result RunCommand(RhinoDoc doc, RunMode mode)
   {
-    var name = this.GetWatched(doc);
-    if (name == null)
+    var watched = this.GetWatched(doc);
+    if (watched == null)
       return Result.Failure;
 
-    double lens = Math.Round(name.GetCurrentViewportLensLength(), 1);
+    double lens = Math.Round(watched.GetCurrentViewportLensLength(), 1);
 
     GetNumber gn = new GetNumber();
-    gn.SetCommandPrompt(string.Format("Lens length for {0} camera", name.GetCameraName()));
+    gn.SetCommandPrompt(string.Format("Lens length for {0} camera", watched.GetCameraName()));
 
     // A non-positive stored length gives no default. Enter then leaves val at that value, and the
     // check below skips the write.
@@ -47,12 +47,12 @@ public class Camera_Lens : CameraToolsCommand
 
     if (val > 0.0 && Math.Abs(val - lens) > 1e-9)
     {
-      name.SetLensLength(val);
+      watched.SetLensLength(val);
       WatchedViewports.UpdateLenses();
     }
 
     // The mask is switched on even when the lens is left unchanged.
-    name.SetMaskStatus(true);
+    watched.SetMaskStatus(true);
     RefreshPanel(doc);
 
     return Result.Success;

@@ -22,12 +22,12 @@ public class Camera_ToggleDisplay : CameraToolsCommand
   {
     // Toggle flips the mask instead of just adding the viewport, and the resulting state is
     // reported.
-    var name = GetWatched(doc, WatchedViewports.maskDrawStatus.Toggle);
-    if (name == null)
+    var watched = GetWatched(doc, WatchedViewports.maskDrawStatus.Toggle);
+    if (watched == null)
       return Result.Failure;
 
     RhinoApp.WriteLine("Camera Tools display is {0} in this viewport.",
-      name.GetMaskStatus() ? "on" : "off");
+      watched.GetMaskStatus() ? "on" : "off");
     RefreshPanel(doc);
     return Result.Success;
   }
