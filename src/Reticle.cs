@@ -262,7 +262,7 @@ namespace CameraTools
             if (!ReticleRect.IsEmpty && ReticleRect.Height != 0)
             {
                 m_MainReticle = EtoToSystemRect(ReticleRect);
-                m_aspect = (float)m_MainReticle.Width / (float)m_MainReticle.Height;
+                m_aspect = (float)m_MainReticle.Width / m_MainReticle.Height;
                 ret = true;
             }
             return ret;
@@ -324,7 +324,7 @@ namespace CameraTools
             // width and is letterboxed. Otherwise it fills the gate's height and is pillarboxed.
             // For example, a 1600x900 gate (1.78) with aspect 2.39 gives 1600x669, centred
             // vertically.
-            if ((float)gateRect.Width / (float)gateRect.Height <= m_aspect)
+            if ((float)gateRect.Width / gateRect.Height <= m_aspect)
             {
                 m_MainReticle.X = gateRect.X;
                 m_MainReticle.Width = gateRect.Width;

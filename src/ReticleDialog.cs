@@ -563,7 +563,7 @@ namespace CameraTools
 			{
 				// The value is rounded to two places to match the "0.00" text the dialog
 				// pre-fills.
-				double aspect = Math.Round((double)reticle.GetAspect(), 2);
+				double aspect = Math.Round(reticle.GetAspect(), 2);
 				if (AskForAspect(mStr_editAspectTitle, mStr_editAspectMessage, ref aspect))
 				{
 					reticle.SetAspect((float)aspect);

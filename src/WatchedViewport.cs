@@ -411,7 +411,7 @@ namespace CameraTools
                 }
 
                 Rectangle screenRect = m_viewport.Bounds;
-                double viewPortAspect = ((double)screenRect.Width) / ((double)screenRect.Height);
+                double viewPortAspect = (double)screenRect.Width / screenRect.Height;
                 double sensorWidth = (viewPortAspect>1) ? 24 * viewPortAspect : 24;
 
                 // Multiplier from real-camera lens to viewport 35mm lens: viewport sensor width

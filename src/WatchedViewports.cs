@@ -225,8 +225,6 @@ namespace CameraTools
 
             for (int i = 0; i < length; i++)
             {
-                WatchedViewport test = watchList[i];
-                Guid test2 = test.GetViewportID();
                 if (watchList[i].GetViewportID() == guid)
                 {
                     watchList.RemoveAt(i);
