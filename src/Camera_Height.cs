@@ -110,9 +110,9 @@ public class Camera_Height : CameraToolsCommand
       var ahead = target - end;
       // Removes the part along the plane normal: ahead (3,0,4) with Z up becomes (3,0,0). The
       // target distance shrinks to the horizontal part.
-      var ahead2 = ahead - plane.ZAxis * (ahead * plane.ZAxis);
-      if (ahead2.Length > RhinoMath.ZeroTolerance)
-        target = end + ahead2;
+      var levelAhead = ahead - plane.ZAxis * (ahead * plane.ZAxis);
+      if (levelAhead.Length > RhinoMath.ZeroTolerance)
+        target = end + levelAhead;
       else
         RhinoApp.WriteLine("Camera is looking straight up or down, so it can't be leveled.");
     }

@@ -34,23 +34,23 @@ public class Camera_Level : CameraToolsCommand
 
     var viewport = view.ActiveViewport;
     var plane = viewport.ConstructionPlane();
-    var end = viewport.CameraLocation;
+    var camera = viewport.CameraLocation;
 
     // The target distance is kept unchanged: the direction is the current one
     // with its component along the plane normal removed.
-    var ahead = viewport.CameraTarget - end;
+    var ahead = viewport.CameraTarget - camera;
     double distance = ahead.Length;
     // For example, ahead (3,0,4) becomes (3,0,0), unitized to (1,0,0), then scaled by 5, so the
     // target stays 5 units away, now horizontal.
-    var ahead2 = ahead - plane.ZAxis * (ahead * plane.ZAxis);
+    var levelAhead = ahead - plane.ZAxis * (ahead * plane.ZAxis);
     // Unitize fails on a zero vector. Returning Nothing leaves the camera untouched.
-    if (!ahead2.Unitize())
+    if (!levelAhead.Unitize())
     {
       RhinoApp.WriteLine("The camera is looking straight up or down, so it can't be leveled.");
       return Result.Nothing;
     }
 
-    viewport.SetCameraLocations(end + ahead2 * distance, end);
+    viewport.SetCameraLocations(camera + levelAhead * distance, camera);
     viewport.CameraUp = plane.ZAxis;
     view.Redraw();
 

@@ -220,35 +220,35 @@ namespace CameraTools
 			m_lockLevelCheck = new CheckBox { Text = mStr_lockLevel, ToolTip = mStr_lockLevelTooltip };
 			m_lockLevelCheck.CheckedChanged += (sender, e) => OnLockChanged();
 
-			DynamicLayout r = new DynamicLayout
+			DynamicLayout dynamicLayout = new DynamicLayout
 			{
 				DefaultSpacing = new Size(5, 5),
 				Padding = new Padding(10)
 			};
 
-			AddRowWithHelp(r, stopWatchButton);
-			r.AddSeparateRow(cameraButton, new Label { Text = mStr_current, VerticalAlignment = VerticalAlignment.Center }, m_cameraDropDown, null);
-			r.AddRow(MakeDivider());
+			AddRowWithHelp(dynamicLayout, stopWatchButton);
+			dynamicLayout.AddSeparateRow(cameraButton, new Label { Text = mStr_current, VerticalAlignment = VerticalAlignment.Center }, m_cameraDropDown, null);
+			dynamicLayout.AddRow(MakeDivider());
 
-			r.AddRow(new Label { Text = mStr_lens });
-			r.AddSeparateRow(m_lensStepper, m_anamorphicCheck, m_squeezeStepper, null);
+			dynamicLayout.AddRow(new Label { Text = mStr_lens });
+			dynamicLayout.AddSeparateRow(m_lensStepper, m_anamorphicCheck, m_squeezeStepper, null);
 
-			r.AddRow(new Label { Text = " " });
+			dynamicLayout.AddRow(new Label { Text = " " });
 
-			r.AddRow(reticlesHeader);
-			r.AddRow(MakeDivider());
-			r.AddRow(m_reticleTableHost);
-			r.AddSeparateRow(newReticleButton, null);
+			dynamicLayout.AddRow(reticlesHeader);
+			dynamicLayout.AddRow(MakeDivider());
+			dynamicLayout.AddRow(m_reticleTableHost);
+			dynamicLayout.AddSeparateRow(newReticleButton, null);
 
-			r.Add(null);
+			dynamicLayout.Add(null);
 
-			r.AddRow(MakeDivider());
-			r.AddSeparateRow(heightButton, smartTargetButton, levelButton, null, viewportTextButton);
-			r.AddSeparateRow(new Label { Text = mStr_lock, VerticalAlignment = VerticalAlignment.Center }, m_lockHeightCheck, m_lockLevelCheck, null);
-			mLayout_WatchedViewport = r;
+			dynamicLayout.AddRow(MakeDivider());
+			dynamicLayout.AddSeparateRow(heightButton, smartTargetButton, levelButton, null, viewportTextButton);
+			dynamicLayout.AddSeparateRow(new Label { Text = mStr_lock, VerticalAlignment = VerticalAlignment.Center }, m_lockHeightCheck, m_lockLevelCheck, null);
+			mLayout_WatchedViewport = dynamicLayout;
 			m_watchedScroll = new Scrollable
 			{
-				Content = r,
+				Content = dynamicLayout,
 				Border = BorderType.None,
 				ExpandContentWidth = true,
 				ExpandContentHeight = true

@@ -258,12 +258,12 @@ internal static class ViewportTextDrawing
             {
                 // For a 20-pixel line height, the underline sits 2.4 pixels above the baseline,
                 // rounded to 2.
-                int ux = (int)System.Math.Round(baseline - m.Height * 0.12);
+                int underlineY = (int)System.Math.Round(baseline - m.Height * 0.12);
                 // The underline thickness is at least 1; size 28 gives 2.
                 float thick = (float)System.Math.Max(1.0, System.Math.Round(line[i].Size / 14.0));
                 display.Draw2dLine(
-                    new System.Drawing.Point((int)System.Math.Round(x), ux),
-                    new System.Drawing.Point((int)System.Math.Round(x + widths[i]), ux),
+                    new System.Drawing.Point((int)System.Math.Round(x), underlineY),
+                    new System.Drawing.Point((int)System.Math.Round(x + widths[i]), underlineY),
                     line[i].Color, thick);
             }
             x += widths[i];

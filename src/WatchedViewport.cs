@@ -932,14 +932,14 @@ namespace CameraTools
             // Level: swing the target back onto the horizontal through the camera.
             if (mb_lockLevel)
             {
-                Vector3d tempView = t - c;
-                double tempDistance = tempView.Length;
+                Vector3d toTarget = t - c;
+                double targetDistance = toTarget.Length;
                 // The normal component is removed and the original length kept. If the view points
                 // straight along the normal, Unitize fails and the target is left unchanged.
-                Vector3d candidate = tempView - (plane.ZAxis * (tempView * plane.ZAxis));
+                Vector3d candidate = toTarget - (plane.ZAxis * (toTarget * plane.ZAxis));
                 if (candidate.Unitize())
                 {
-                    t = c + candidate * tempDistance;
+                    t = c + candidate * targetDistance;
                 }
             }
 
@@ -1156,8 +1156,8 @@ namespace CameraTools
             if (!GetGateEnabled())
             {
                 // Masks may overhang the gate; size the zone off the largest mask.
-                double maxAbove = 0;
-                double maxBelow = 0;
+                double maxOverW = 0;
+                double maxOverH = 0;
                 foreach (Reticle reticle in m_reticleList)
                 {
                     if (reticle.GetIsCameraGate() || !reticle.GetVisible() || reticle.GetAspect() <= 0)
@@ -1170,15 +1170,15 @@ namespace CameraTools
                     // height and takes maskAspect/gateAspect of the width.
                     double overW = maskAspect >= gateAspect ? 1.0 : maskAspect / gateAspect;
                     double overH = maskAspect >= gateAspect ? gateAspect / maskAspect : 1.0;
-                    maxAbove = Math.Max(maxAbove, overW);
-                    maxBelow = Math.Max(maxBelow, overH);
+                    maxOverW = Math.Max(maxOverW, overW);
+                    maxOverH = Math.Max(maxOverH, overH);
                 }
                 // If no visible mask qualifies, both overhang factors stay at 1, and the zone is
                 // simply the gate.
-                if (maxAbove > 0 && maxBelow > 0)
+                if (maxOverW > 0 && maxOverH > 0)
                 {
-                    overhangW = maxAbove;
-                    overhangH = maxBelow;
+                    overhangW = maxOverW;
+                    overhangH = maxOverH;
                 }
             }
 
