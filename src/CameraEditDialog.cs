@@ -28,7 +28,7 @@ namespace CameraTools
       Padding = new Padding(10);
 
       // Defaulting to the template's manufacturer keeps a run of additions in one brand.
-      m_manufacturer = new TextBox { Text = template?.Manufacturer ?? "Generic" };
+      m_manufacturer = new TextBox { Text = template?.Manufacturer ?? Camera.GenericManufacturer };
       m_name = new TextBox();
       m_width = new TextBox();
       m_height = new TextBox();

@@ -850,7 +850,7 @@ namespace CameraTools
 			Bitmap bitmap = new Bitmap(ColThumb, 24, PixelFormat.Format32bppRgba);
 			using (Graphics graphics = new Graphics(bitmap))
 			{
-				graphics.FillRectangle(visible ? Colors.LightCyan : Colors.DarkGray, 0f, 0f, 40f, 24f);
+				graphics.FillRectangle(visible ? Colors.LightCyan : Colors.DarkGray, 0f, 0f, ColThumb, 24f);
 				// The gate is fitted into a 38x22 area inset by 1px, and the reticle is fitted
 				// inside the gate, so both nest as they do in the viewport.
 				RectangleF gateRect = Fit(new RectangleF(1f, 1f, 38f, 22f), gateAspect);

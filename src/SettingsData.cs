@@ -180,11 +180,10 @@ namespace CameraTools
         public bool SameLine { get; set; }
 
         /// <summary>
-        /// A piece read without a Size attribute keeps 18, the same as
-        /// ViewportTextSettings.DefaultSize.
+        /// A piece read without a Size attribute keeps ViewportTextSettings.DefaultSize.
         /// </summary>
         [XmlAttribute("Size")]
-        public int Size { get; set; } = 18;
+        public int Size { get; set; } = ViewportTextSettings.DefaultSize;
 
         /// <summary>
         /// A piece without a Color attribute starts red; a stored 0 is also turned into red by

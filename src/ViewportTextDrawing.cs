@@ -140,7 +140,7 @@ internal static class ViewportTextDrawing
     {
         var settings = watched.GetTextSettings();
         int padding = settings.Padding;
-        string fallbackFont = string.IsNullOrWhiteSpace(settings.FontFace) ? "Arial" : settings.FontFace!;
+        string fallbackFont = string.IsNullOrWhiteSpace(settings.FontFace) ? ViewportTextSettings.DefaultFont : settings.FontFace!;
         string separator = settings.Separator ?? " - ";
 
         // Position → ordered list of lines → ordered items on that line.
@@ -282,7 +282,7 @@ internal static class ViewportTextDrawing
     {
         if (frame.Width <= 0 || frame.Height <= 0) return;
         int size = settings.Size;
-        string font = string.IsNullOrWhiteSpace(settings.FontFace) ? "Arial" : settings.FontFace!;
+        string font = string.IsNullOrWhiteSpace(settings.FontFace) ? ViewportTextSettings.DefaultFont : settings.FontFace!;
         int lineWeight = System.Math.Max(0, reticle.GetReticleLineWeight());
         var m = Measure(display, size, font);
         // The label is lifted clear of the reticle's frame line by 10 pixels plus the line weight;
