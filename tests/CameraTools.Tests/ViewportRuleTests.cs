@@ -7,7 +7,7 @@ using static CameraTools.WatchedViewports;
 
 namespace CameraTools.Tests;
 
-// The rules the jobs rest on: which views are watched, the gate and lens, solo, locks, settings
+// The rules the commands and the panel rest on: which views are watched, the gate and lens, solo, locks, settings
 // and the reticles' rectangles.
 public class ViewportRuleTests
 {

@@ -6,8 +6,8 @@ using Xunit;
 
 namespace CameraTools.Tests;
 
-// One test a job of jobs.md, typed into the host as a user types it.
-public class CommandJobTests
+// The commands, typed into the host as a user types them.
+public class CommandTests
 {
     [Fact]
     public void Load_registers_the_panel_and_every_command_by_name()

@@ -3,8 +3,8 @@ using Xunit;
 
 namespace CameraTools.Tests;
 
-// The jobs of jobs.md that go through the panel, the help pages, the document and its events.
-public class PanelAndDocumentJobTests
+// What goes through the panel, the help pages, the document and its events.
+public class PanelAndDocumentTests
 {
     [Fact]
     public void Help_extracts_the_pages_and_prints_the_page_when_nothing_can_open_it()
