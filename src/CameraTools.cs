@@ -124,7 +124,7 @@ namespace CameraTools
         return;
       // Fully transparent fill, so the frame and safe-frame rectangles draw only their outline and
       // leave the scene visible inside.
-      System.Drawing.Color maskAll = System.Drawing.Color.FromArgb(0, 0, 0, 0);
+      System.Drawing.Color noFill = System.Drawing.Color.FromArgb(0, 0, 0, 0);
       foreach (var watched in WatchedViewports.watchList)
       {
         if (watched.GetViewportID() == e.Viewport.Id)
@@ -172,14 +172,14 @@ namespace CameraTools
                   int lw = reticle.GetReticleLineWeight();
                   if (lw > 0)
                   {
-                    e.Display.Draw2dRectangle(rectList[k], reticle.GetReticleSystemColor(), lw, maskAll);
+                    e.Display.Draw2dRectangle(rectList[k], reticle.GetReticleSystemColor(), lw, noFill);
                   }
 
                   if (reticle.HasSafeFrame())
                   {
                     var safe = reticle.GetSafeFrameRect();
                     if (safe.Width > 0 && safe.Height > 0)
-                      e.Display.Draw2dRectangle(safe, reticle.GetReticleSystemColor(), Math.Max(1, lw / 2), maskAll);
+                      e.Display.Draw2dRectangle(safe, reticle.GetReticleSystemColor(), Math.Max(1, lw / 2), noFill);
                   }
 
                   DrawMarks(e.Display, rectList[0], reticle);

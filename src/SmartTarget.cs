@@ -70,11 +70,11 @@ namespace CameraTools
                 Plane plane = vp.ConstructionPlane();
                 // In plane space Z is the depth along the CPlane's normal; the camera keeps its Z
                 // and takes the target's X and Y.
-                plane.RemapToPlaneSpace(position, out Point3d camera2d);
-                plane.RemapToPlaneSpace(target, out Point3d target2d);
+                plane.RemapToPlaneSpace(position, out Point3d cameraInPlane);
+                plane.RemapToPlaneSpace(target, out Point3d targetInPlane);
                 // Example: a camera at plane coordinates (0, 0, 50) and a target at (10, 4, 0)
                 // puts the camera at (10, 4, 50).
-                position = plane.PointAt(target2d.X, target2d.Y, camera2d.Z);
+                position = plane.PointAt(targetInPlane.X, targetInPlane.Y, cameraInPlane.Z);
 
                 // The camera only ends on the target when the target lies at the camera's own
                 // depth over that spot, which leaves no view direction.

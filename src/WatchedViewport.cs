@@ -13,7 +13,7 @@ namespace CameraTools
         private RhinoView m_view;
 
         private Camera m_Camera = CameraLibrary.DefaultCamera;
-        private Lens m_RhinoLens = new Lens();
+        private Lens m_lens = new Lens();
 
         private double m_lastRhinoLens = Double.NaN;
         private double m_lensMult;
@@ -71,11 +71,11 @@ namespace CameraTools
             doc.Views.Redraw();
         }
 
-        public WatchedViewport(RhinoView watchedViewport, int? lens = null, Camera camera = null)
+        public WatchedViewport(RhinoView watchedView, int? lens = null, Camera camera = null)
         {
             m_watchedViewportCount++;
-            m_view = watchedViewport;
-            m_viewport = watchedViewport.ActiveViewport;
+            m_view = watchedView;
+            m_viewport = watchedView.ActiveViewport;
 
             m_viewportID = m_viewport.Id;
             mb_DrawReticles = true;
@@ -92,7 +92,7 @@ namespace CameraTools
             m_reticleList.Add(m_gateMask);
             if (lens != null)
             {
-                m_RhinoLens.SetLensLength((double)lens);
+                m_lens.SetLensLength((double)lens);
                 mb_lensChangedHere = true;
             }
             else
@@ -102,12 +102,12 @@ namespace CameraTools
             UpdateReticles();
 
             // Seed the text configuration from the document.
-            m_textSettings = ViewportTextDefaults.CreateFor(watchedViewport.Document ?? RhinoDoc.ActiveDoc);
+            m_textSettings = ViewportTextDefaults.CreateFor(watchedView.Document ?? RhinoDoc.ActiveDoc);
             // The height display follows the document text defaults. Missing settings mean it
             // starts hidden.
             mb_showHeight = m_textSettings.Get(ViewportTextKind.Height)?.Show ?? false;
 
-            watchedViewport.Redraw();
+            watchedView.Redraw();
         }
 
         public void UnwatchViewport(RhinoViewport viewport)
@@ -194,11 +194,11 @@ namespace CameraTools
         public double GetEffectiveGateWidth()
         {
             double gateWidth = m_Camera.GetGateWidth();
-            if (m_RhinoLens.GetAnamorphic())
+            if (m_lens.GetAnamorphic())
             {
                 // Anamorphic squeeze stretches only the width. Example: a 22 mm gate with a 2x
                 // squeeze gives 44 mm.
-                gateWidth *= m_RhinoLens.GetAnamorphicStretch();
+                gateWidth *= m_lens.GetAnamorphicStretch();
             }
             return gateWidth;
         }
@@ -217,22 +217,22 @@ namespace CameraTools
 
         public bool GetIsAnamorphic()
         {
-            return m_RhinoLens.GetAnamorphic();
+            return m_lens.GetAnamorphic();
         }
 
         public float GetAnamorphicSqueeze()
         {
-            return m_RhinoLens.GetAnamorphicStretch();
+            return m_lens.GetAnamorphicStretch();
         }
         public void SetAnamorphic(bool anamorphic)
         {
-            m_RhinoLens.SetAnamorphicStatus(anamorphic);
+            m_lens.SetAnamorphicStatus(anamorphic);
             OnGateChanged();
         }
 
         public bool SetAnamorphicSqueeze(double squeeze)
         {
-            if (!m_RhinoLens.SetAnamorphicStretch((float)squeeze))
+            if (!m_lens.SetAnamorphicStretch((float)squeeze))
             {
                 return false;
             }
@@ -281,7 +281,7 @@ namespace CameraTools
 
         public double GetLensLength()
         {
-            return m_RhinoLens.getLensLength();
+            return m_lens.getLensLength();
         }
 
         public Eto.Drawing.Color? GetReticleColor(int reticleListPosition)
@@ -321,7 +321,7 @@ namespace CameraTools
         {
             if (lensLength > 0)
             {
-                m_RhinoLens.SetLensLength(lensLength);
+                m_lens.SetLensLength(lensLength);
                 mb_lensChangedHere = true;
                 return true;
             }
@@ -431,12 +431,12 @@ namespace CameraTools
                 if ((Double.IsNaN(m_lastRhinoLens) ||
                     Math.Abs(rhinoCurrentLens - m_lastRhinoLens) > .0001) && (!mb_lensChangedHere) && m_lensMult > 0)
                 {
-                    m_RhinoLens.SetLensLength(rhinoCurrentLens / m_lensMult);
+                    m_lens.SetLensLength(rhinoCurrentLens / m_lensMult);
                     m_lastRhinoLens = rhinoCurrentLens;
                 }
                 else
                 {
-                    double equivLens = m_RhinoLens.getLensLength() * m_lensMult;
+                    double equivLens = m_lens.getLensLength() * m_lensMult;
                     if (Math.Abs(rhinoCurrentLens - equivLens) > .000001)
                     {
                         // The viewport is written only on a real difference, so the
@@ -994,9 +994,9 @@ namespace CameraTools
                 ViewportName = m_viewport.Name,
                 Drawing = mb_DrawReticles,
                 Camera = m_Camera?.Clone(),
-                LensLength = m_RhinoLens.getLensLength(),
-                Anamorphic = m_RhinoLens.GetAnamorphic(),
-                AnamorphicSqueeze = m_RhinoLens.GetAnamorphicStretch(),
+                LensLength = m_lens.getLensLength(),
+                Anamorphic = m_lens.GetAnamorphic(),
+                AnamorphicSqueeze = m_lens.GetAnamorphicStretch(),
                 CommonHeadroom = mb_commonHeadroom,
                 ShowHeight = mb_showHeight,
                 ShowText = mb_showText,
@@ -1061,14 +1061,14 @@ namespace CameraTools
                     ?? settings.Camera;
             }
 
-            m_RhinoLens.SetAnamorphicStatus(settings.Anamorphic);
+            m_lens.SetAnamorphicStatus(settings.Anamorphic);
             if (settings.AnamorphicSqueeze > 0)
             {
-                m_RhinoLens.SetAnamorphicStretch((float)settings.AnamorphicSqueeze);
+                m_lens.SetAnamorphicStretch((float)settings.AnamorphicSqueeze);
             }
             if (settings.LensLength > 0)
             {
-                m_RhinoLens.SetLensLength(settings.LensLength);
+                m_lens.SetLensLength(settings.LensLength);
             }
 
             mb_commonHeadroom = settings.CommonHeadroom;
